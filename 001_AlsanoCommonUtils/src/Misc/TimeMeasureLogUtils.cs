@@ -1,0 +1,17 @@
+using System;
+using System.Diagnostics;
+using NLog;
+
+namespace Alsano.CommonUtils.Misc
+{
+    public static class TimeMeasureLogUtils
+    {
+        // call it only after measuring time !!!
+        public static void LogTimeEllapsed(string activityName, Stopwatch stopwatch, ILogger logger, long actionStartTimeTicks, out long actionEndTimeTicks)
+        {
+            actionEndTimeTicks = stopwatch.ElapsedTicks;
+            var actionTimeTicks = new TimeSpan(actionEndTimeTicks - actionStartTimeTicks);
+            logger.Debug(" ==>  {0} time: {1}  <==", activityName, actionTimeTicks.ToString());
+        }
+    }
+}
