@@ -15,4 +15,12 @@ namespace Alsano.CommonUtils.BaseEntities
     {
         ID Id { get; set; }
     }
+
+    public interface IEntityRefId<ID> : IEntityWithId<ID>
+    {
+    }
+
+    public interface IEntityIntId : IEntityWithId<int>
+    {
+    }
 }

@@ -10,7 +10,7 @@ namespace Alsano.CommonUtils.Misc
         public const string DATETIME_YYYY_MM_DD = "yyyy-MM-dd";
         public const string DATETIME_YYYY_MM_DD_HH_MM_SS = "yyyy-MM-dd HH:mm:ss";
         public const string DATETIME_YYYY_MM_DD_HH_MM_SS_FFF = "yyyy-MM-dd HH:mm:ss.fff";
-        public static string CamelCaseToWords(string str)
+        public static string CamelCaseToWords(this string str)
         {
             return Regex.Replace(Regex.Replace(str, "(\\P{Ll})(\\P{Ll}\\p{Ll})", "$1 $2"), "(\\p{Ll})(\\P{Ll})", "$1 $2");
         }
