@@ -275,7 +275,7 @@ public static class ConsoleUtils
         int totalProbability = 0;
         
         // Builds running totals of the weights, e.g. weights 2, 3, 5 give 2, 5, 10; a draw in [0,
-        // 10) then picks the first entry whose total is at least the draw.
+        // 10) then picks the first entry whose total is greater than the draw.
         for (int counter = 0, optionCounter = 0; counter < retcodes.Length; counter++)
         {
             if (retcodes[counter] >= 0)
@@ -294,9 +294,9 @@ public static class ConsoleUtils
         
         for (int i = 0; i < randomOptionsCount; i++)
         {
-            // Because the test is >=, a draw equal to a boundary picks the earlier entry, e.g. 2
-            // picks the first option with weights 2, 3, 5.
-            if (totalProbabilities[i] >= chosenProbability)
+            // A draw equal to a boundary picks the later entry, e.g. 2 picks the second option
+            // with weights 2, 3, 5, so each entry is picked for as many draws as its weight.
+            if (totalProbabilities[i] > chosenProbability)
             {
                 Console.WriteLine("Auto choice: ( {0} - {1} )", retOptions[i], optionTexts[i]);
                 return retOptions[i];

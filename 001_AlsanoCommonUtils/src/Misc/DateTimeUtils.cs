@@ -138,13 +138,7 @@ public static class DateTimeUtils
 
     public static DateTime GetNetDate(DateTime date)
     {
-        // Subtracts the parts instead of using .Date; sub-millisecond ticks stay.
-        var retVal = date.AddHours(-date.Hour);
-        retVal = retVal.AddMinutes(-date.Minute);
-        retVal = retVal.AddSeconds(-date.Second);
-        retVal = retVal.AddMilliseconds(-date.Millisecond);
-
-        return retVal;
+        return date.Date;
     }
     
     public static DateTime GetNetDay(DateTime date)
