@@ -144,11 +144,11 @@ namespace Alsano.CommonUtils.Services
                     requestMessage.Headers.Accept.Add(acceptHeader);
 
             // after you’ve built your HttpRequestMessage (and added headers/content):
-            if (headers != null && headers.TryGetValue("Content-Type", out var ct) && requestMessage.Content != null)
+            if (headers?.FirstOrDefault(h => string.Equals(h.Key, "Content-Type", StringComparison.OrdinalIgnoreCase)).Value is { } ct && requestMessage.Content != null)
             {
                 // Remove first so the supplied Content-Type replaces the one StringContent or
-                // FormUrlEncodedContent already set. Only an exact "Content-Type" key is found by
-                // this lookup.
+                // FormUrlEncodedContent already set. The key matches in any case, as in the skip
+                // above.
                 requestMessage.Content.Headers.Remove("Content-Type");
                 requestMessage.Content.Headers.Add("Content-Type", ct);
             }
