@@ -57,6 +57,7 @@ public class AccessControlTests
     public void LooksUpPermissionsByPrefixAndDeletesRoles()
     {
         var access = NewAccessControl();
+        var viewer = access.GetAllRoles().Single(role => role.Id == "viewer");
 
         Assert.Equal(2, access.GetPermissionsByPrefix("orders.*").Count());
         Assert.Empty(access.GetPermissionsByPrefix("orders.read"));
@@ -69,6 +70,7 @@ public class AccessControlTests
         Assert.False(access.DeleteRole("viewer"));
         Assert.Equal(new[] { "manager" }, access.GetAllRoles().Single(role => role.Id == "editor").Roles);
         Assert.Equal(3, access.GetAllRoles().Count());
+        Assert.Null(viewer.Roles);
     }
 
     [Fact]

@@ -188,7 +188,7 @@ namespace Alsano.CommonUtils.Misc
 
         public class EmptyStringToNullConverter : JsonConverter
         {
-            public override bool CanConvert(Type objectType) => objectType == typeof(object[]);
+            public override bool CanConvert(Type objectType) => objectType == typeof(string);
 
             public override object ReadJson(JsonReader reader, Type objectType, object existingValue, JsonSerializer serializer)
             {
