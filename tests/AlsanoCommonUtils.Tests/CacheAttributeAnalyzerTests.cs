@@ -24,7 +24,7 @@ public class CacheAttributeAnalyzerTests
     [InlineData("CACHE009", "[Cache(Name = \"n\")] public Task<System.IO.MemoryStream> M() => null;")]
     [InlineData(null, "public class Dto { public int A { get; set; } public List<string> B { get; set; } }\n" +
         "[Cache(Name = \"n\", ExpirySeconds = -1)] public Task<int> M(int a, string b, List<Dto> c, [CacheKeyIgnore(\"trace\")] object d) => null;")]
-    public async Task ReportsEachMisuseAndNothingOnAWellFormedMethod(string expectedId, string member)
+    public async Task ReportsEachMisuseAndNothingOnAWellFormedMethod(string? expectedId, string member)
     {
         var source = "using System.Collections.Generic; using System.Threading.Tasks; using Alsano.CommonUtils.AOP;\n" +
             "public class C {\n" + member + "\n}";
