@@ -1,4 +1,3 @@
-using System.Net;
 using Alsano.CommonUtils.AOP;
 
 namespace Alsano.CommonUtils.Tests;

@@ -159,7 +159,6 @@ public class RoleBasedAccessControl
             foreach (Role role2 in rolesToUpdate)
             {
                 role2.Roles.Remove(roleId);
-                _rolesMap[role2.Id].Roles = role2.Roles;
             }
         }
 
