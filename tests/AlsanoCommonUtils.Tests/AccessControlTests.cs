@@ -74,6 +74,19 @@ public class AccessControlTests
     }
 
     [Fact]
+    public void InitAgainDropsRolesNoLongerGiven()
+    {
+        var access = new RoleBasedAccessControl();
+        var permissions = new[] { new Permission { Id = "orders.read" }, new Permission { Id = "orders.delete" } };
+        var clerk = new Role { Id = "clerk", Permissions = new() { "orders.read" } };
+        access.Init(permissions, new List<Role> { clerk, new() { Id = "purger", Permissions = new() { "orders.delete" } } });
+        access.Init(permissions, new List<Role> { clerk });
+
+        Assert.Null(access.GetPermissionsPerRole("purger"));
+        Assert.Equal(new[] { "orders.read" }, access.ExtractAllPermissions(new RolesAssignment { Roles = new() { "clerk", "purger" } }, false));
+    }
+
+    [Fact]
     public void AuditLogInfoPrintsItsFieldsWithOrWithoutAUser()
     {
         var info = new AuditLogInfo { EntityName = "Order", RecordId = "7", Action = AuditDbAction.Update_Set };

@@ -28,6 +28,7 @@ public class RoleBasedAccessControl
         _permissionsMap = permissions.ToDictionary(x => x.Id);
         _readOnlyRestrictedPermissions = readOnlyRestrictedPermissions;
         _rolesMap = roles.ToDictionary(x => x.Id);
+        _permissionsPerRole.Clear();
         foreach (Role role in roles)
         {
             // Each role starts with a null visited set, so nested roles that loop back are cut at

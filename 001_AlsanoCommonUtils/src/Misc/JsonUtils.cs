@@ -210,7 +210,7 @@ namespace Alsano.CommonUtils.Misc
             
             public override bool CanConvert(Type objectType)
             {
-                return objectType == typeof(IPAddress);
+                return typeof(IPAddress).IsAssignableFrom(objectType);
             }
 
             public override void WriteJson(JsonWriter writer, object value, JsonSerializer serializer)
