@@ -99,5 +99,7 @@ public class ConsoleUtilsTests
         Assert.Contains("1) First", output);
         Assert.Equal(new object[] { 0, "Exit", 1, "First", 2, "Second" }, menu);
         Assert.Throws<KeyNotFoundException>(() => ConsoleCollection.Run("", () => ConsoleUtils.CreateAndShowMenuInLoop(actions, new[] { "--menu", "9" })));
+        ConsoleCollection.Run("1\n", () => ConsoleUtils.CreateAndShowMenuInLoop(actions));
+        Assert.Equal(5, ran.Count);
     }
 }

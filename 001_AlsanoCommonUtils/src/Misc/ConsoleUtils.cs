@@ -35,7 +35,7 @@ public static class ConsoleUtils
         // options.
         while (true)
         {
-            string inputString = Console.ReadLine();
+            string inputString = Console.ReadLine() ?? throw new EndOfStreamException("Console input ended");
             if (inputString.Trim() == "") continue;
 
             if (inputString.Trim() == "?")
@@ -253,7 +253,7 @@ public static class ConsoleUtils
             while (true)
             {
                 int retVal;
-                if (int.TryParse(Console.ReadLine(), out retVal) && retVal >= 0 && retcodes.Any(val => val == retVal))
+                if (int.TryParse(Console.ReadLine() ?? throw new EndOfStreamException("Console input ended"), out retVal) && retVal >= 0 && retcodes.Any(val => val == retVal))
                     return retVal;
 
                 Console.WriteLine("Input Error");
@@ -341,7 +341,7 @@ public static class ConsoleUtils
         do
         {
             Console.Write(question + "? (Y/N) ");
-            ansToYn = Console.ReadLine();
+            ansToYn = Console.ReadLine() ?? throw new EndOfStreamException("Console input ended");
             // Accepts y/yes/n/no in any case and asks again on anything else.
             switch (ansToYn.ToLower())
             {
@@ -389,7 +389,7 @@ public static class ConsoleUtils
         while (!correctInput)
         {
             // Repeats until the line parses as a long.
-            correctInput = long.TryParse(Console.ReadLine(), out value);
+            correctInput = long.TryParse(Console.ReadLine() ?? throw new EndOfStreamException("Console input ended"), out value);
             if (!correctInput) Console.WriteLine("input error - need a number");
         }
         
@@ -402,7 +402,7 @@ public static class ConsoleUtils
         var correctInput = false;
         while (!correctInput)
         {
-            correctInput = decimal.TryParse(Console.ReadLine(), out value);
+            correctInput = decimal.TryParse(Console.ReadLine() ?? throw new EndOfStreamException("Console input ended"), out value);
             if (!correctInput) Console.WriteLine("input error - need a decimal number");
         }
         
@@ -577,6 +577,11 @@ public static class ConsoleUtils
                 {
                     actionsMap[actionNum].ActionFunction();
                 }
+            }
+            catch (EndOfStreamException)
+            {
+                // The end of input ends the loop as Exit does, since nothing more can be typed.
+                exitFlag = true;
             }
             catch (Exception e)
             {
