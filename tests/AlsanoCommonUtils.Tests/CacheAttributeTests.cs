@@ -125,6 +125,8 @@ public class CacheAttributeTests
 
         Assert.True(await CacheAttribute.ClearCacheByNameInAllInstances(new List<string> { "test-names", "test-args" }));
         Assert.Equal("DELETE /api/Cache/ClearCacheByName/?cacheNames=test-names%2Ctest-args", Assert.Single(requests));
+        Assert.False(await CacheAttribute.ClearCacheByNameInAllInstances(new List<string> { "test-no-such-cache" }));
+        Assert.Equal(2, requests.Count);
 
         status = 500;
         cached.Named(7);

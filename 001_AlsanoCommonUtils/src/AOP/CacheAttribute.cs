@@ -196,7 +196,7 @@ namespace Alsano.CommonUtils.AOP {
             var tasks = addressList
                 .Select(address => ClearCacheByNameInInstance(address, escapedCacheNames));
             // True only if the local clear and every remote call all succeeded.
-            return (await Task.WhenAll(tasks).ConfigureAwait(false)).All(succeeded => succeeded);
+            return (await Task.WhenAll(tasks).ConfigureAwait(false)).All(remoteSucceeded => remoteSucceeded) && succeeded;
         }
 
         private static object Invoke(ConcurrentDictionary<string, CacheItem> cacheMap, string cacheKey, CacheItem item, Func<object[], object> methodDelegate, object[] arguments) {
