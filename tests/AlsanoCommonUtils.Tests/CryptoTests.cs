@@ -14,6 +14,9 @@ public class CryptoTests
         Assert.NotEqual("card 4111", cipher);
         Assert.Equal("card 4111", AvaAesCrypto.DecryptString(cipher));
         Assert.Equal("not encrypted", AvaAesCrypto.DecryptString("not encrypted"));
+        var longText = "an account number of forty characters...";
+        Assert.Equal(longText, AvaAesCrypto.DecryptString(AvaAesCrypto.EncryptString(longText)));
+        Assert.Equal("card 4111", AvaAesCrypto.DecryptString(AvaAesCrypto.EncryptString("card 4111", 16, true), 16, true));
         Assert.Null(AvaAesCrypto.EncryptString(null));
         Assert.Equal(16, Convert.FromBase64String(AvaAesCrypto.GetNewRandom()).Length);
         Assert.Matches("^[0-9A-F]{64}$", AvaAesCrypto.GetNewRandom(32, true));

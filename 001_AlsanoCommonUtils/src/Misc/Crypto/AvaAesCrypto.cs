@@ -36,7 +36,7 @@ namespace Alsano.CommonUtils.Misc.Crypto
                 {
                     Key[(i) / 2] = System.Convert.ToByte(secretKey.Substring(i, 2), 16);
                     if (i < 32)
-                        IV[(i) / 2] = System.Convert.ToByte(iv.Substring(i, 2), 16);
+                        IV[(i) / 2] = Convert.FromBase64String(iv)[(i) / 2];
                 }
             }
             else
@@ -81,7 +81,8 @@ namespace Alsano.CommonUtils.Misc.Crypto
             try
             {
                 cipherTextBytes = Convert.FromBase64String(cipherText);
-                if (!cipherText.EndsWith("="))
+                // Ciphertext is whole 16-byte blocks, so its base64 lacks padding only at multiples of 48 bytes.
+                if (!cipherText.EndsWith("=") && (cipherTextBytes.Length == 0 || cipherTextBytes.Length % 48 != 0))
                     throw new Exception();
             }
             catch
@@ -100,7 +101,7 @@ namespace Alsano.CommonUtils.Misc.Crypto
                 {
                     Key[(i) / 2] = System.Convert.ToByte(secretKey.Substring(i, 2), 16);
                     if (i < 32)
-                        IV[(i) / 2] = System.Convert.ToByte(iv.Substring(i, 2), 16);
+                        IV[(i) / 2] = Convert.FromBase64String(iv)[(i) / 2];
                 }
             }
             else
