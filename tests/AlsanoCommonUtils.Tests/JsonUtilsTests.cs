@@ -24,7 +24,7 @@ public class JsonUtilsTests
         var file = Path.GetTempFileName();
         var accounts = new List<Account>
         {
-            new() { Name = "a", Code = "A1", Password = "p", Balance = 1.500m, ByRank = new() { [10] = "x", [2] = "y" }, Tags = new() { "b", "a" }, Address = IPAddress.Parse("127.0.0.1") },
+            new() { Name = "a", Code = "A1", Password = "p", Balance = 1.500m, ByRank = new() { [10] = "x", [2] = "y", [5] = null }, Tags = new() { "b", "a" }, Address = IPAddress.Parse("127.0.0.1") },
             new() { Name = "", Code = "B2", Balance = 100m, Address = IPAddress.Loopback },
         };
 
@@ -39,10 +39,11 @@ public class JsonUtilsTests
         });
 
         var lines = File.ReadAllLines(file);
-        Assert.Equal("{\"Code\":\"A1\",\"Name\":\"a\",\"Balance\":\"1.5\",\"ByRank\":{\"2\":\"y\",\"10\":\"x\"},\"Tags\":[\"a\",\"b\"],\"Address\":\"127.0.0.1\"}", lines[0]);
+        Assert.Equal("{\"Code\":\"A1\",\"Name\":\"a\",\"Balance\":\"1.5\",\"ByRank\":{\"2\":\"y\",\"5\":null,\"10\":\"x\"},\"Tags\":[\"a\",\"b\"],\"Address\":\"127.0.0.1\"}", lines[0]);
         Assert.Equal("{\"Code\":\"B2\",\"Name\":null,\"Balance\":\"100\",\"ByRank\":null,\"Tags\":null,\"Address\":\"127.0.0.1\"}", lines[1]);
         Assert.Equal("A1", (string)JsonUtils.ReadFromFile<JObject>(file)["Code"]);
         File.Delete(file);
+        Assert.Null(JsonConvert.DeserializeObject<Account>("{\"Address\":null}", new JsonUtils.IPAddressConverter()).Address);
     }
 
     [Fact]

@@ -18,6 +18,7 @@ public class MiscTests
         public int Count { get; set; }
         public DateTime When { get; set; }
         public string Note { get; set; }
+        public DateTime? Due { get; set; }
     }
 
     [Fact]
@@ -51,18 +52,19 @@ public class MiscTests
     [Fact]
     public void CsvLineParsesBackWithQuotesCommasAndDates()
     {
-        var row = new Row { Name = "Smith, \"Jo\"", Count = 3, When = new DateTime(2024, 2, 3, 4, 5, 6, DateTimeKind.Utc), Note = "plain" };
+        var row = new Row { Name = "Smith, \"Jo\"", Count = 3, When = new DateTime(2024, 2, 3, 4, 5, 6, DateTimeKind.Utc), Note = "first\nsecond" };
+        row.Due = row.When.AddDays(1);
 
         var headline = CsvFormatter.ObjectPropertiesToCsvHeadline(row);
         var line = CsvFormatter.ObjectContentToCsvLine(row);
         var parsed = new Row();
         CsvFormatter.ObjectFromCsvLine(line, parsed, CsvFormatter.PrepareParseCsvByCsvHeader(headline));
 
-        Assert.Equal("Name,Count,When,Note", headline);
-        Assert.Equal($"\"Smith, \"\"Jo\"\"\",3,{row.When.Ticks},plain", line);
+        Assert.Equal("Name,Count,When,Note,Due", headline);
+        Assert.Equal($"\"Smith, \"\"Jo\"\"\",3,{row.When.Ticks},\"first\nsecond\",{row.Due.Value.Ticks}", line);
         Assert.Equivalent(row, parsed);
         CsvFormatter.ObjectFromCsvLine("b,4", parsed, CsvFormatter.PrepareParseCsvByCsvHeader(headline));
-        Assert.Equal(("b", 4, "plain"), (parsed.Name, parsed.Count, parsed.Note));
+        Assert.Equal(("b", 4, "first\nsecond"), (parsed.Name, parsed.Count, parsed.Note));
     }
 
     [Fact]
@@ -95,6 +97,7 @@ public class MiscTests
     {
         Assert.Equal("Free of charge", EnumUtils.GetDescriptionAttr(Plan.Free));
         Assert.Equal("Paid", EnumUtils.GetDescriptionAttr(Plan.Paid));
+        Assert.Equal("5", EnumUtils.GetDescriptionAttr((Plan)5));
         Environment.SetEnvironmentVariable("LOCALAPPDATA", "/tmp/app-data");
         Assert.Equal("/tmp/app-data", EnvironmentUtils.AppDataFolder());
     }

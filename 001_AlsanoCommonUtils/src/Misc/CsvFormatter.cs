@@ -71,8 +71,8 @@ namespace Alsano.CommonUtils.Misc
                 str = val.ToString().Replace("\"", "\"\"");
             }
 
-            // A value containing a line break is not wrapped in quotes here.
-            if (str.Contains(",") || str.Contains("\""))
+            // A value containing a comma, a quote or a line break is wrapped in quotes.
+            if (str.Contains(",") || str.Contains("\"") || str.Contains("\n") || str.Contains("\r"))
             {
                 str = "\"" + str + "\"";
             }
@@ -103,7 +103,7 @@ namespace Alsano.CommonUtils.Misc
                 string currLineContent = csvLinesContent[i];
                 PropertyInfo prop = objectToFill.GetType().GetProperty(propertyMapping.ColumnName(i));
 
-                if (prop.PropertyType == typeof(DateTime))
+                if (prop.PropertyType == typeof(DateTime) || (prop.PropertyType == typeof(DateTime?) && currLineContent != ""))
                 {
                     DateTime dt = new DateTime(long.Parse(currLineContent), DateTimeKind.Utc);
                     prop.SetValue(objectToFill, dt);

@@ -128,7 +128,7 @@ namespace Alsano.CommonUtils.Misc
                 // in text order.
                 foreach (var kv in value.ToList().OrderBy(x => x.Key))
                 {
-                    propertyObject.Add(kv.Key.ToString(), JToken.FromObject(kv.Value, serializer));
+                    propertyObject.Add(kv.Key.ToString(), kv.Value is null ? JValue.CreateNull() : JToken.FromObject(kv.Value, serializer));
                 }
 
                 propertyObject.WriteTo(writer);
@@ -220,7 +220,7 @@ namespace Alsano.CommonUtils.Misc
 
             public override object ReadJson(JsonReader reader, Type objectType, object existingValue, JsonSerializer serializer)
             {
-                return IPAddress.Parse((string)reader.Value);
+                return reader.TokenType == JsonToken.Null ? null : IPAddress.Parse((string)reader.Value);
             }
         }
         
