@@ -55,6 +55,7 @@ public sealed class EmailUtilsTests : IDisposable
         Assert.Contains(first.MessageParts, part => part.BodyData.Contains("Hello Dana"));
         Assert.Contains("Content-ID: <logo>", first.Data);
         Assert.Equal("b@example.com", Assert.Single(second.ToAddresses).Address);
+        Assert.Single(second.MessageParts, part => part.HeaderData.Contains("mail_logo_7.png"));
         Assert.Contains(second.MessageParts, part => part.BodyData.Contains("Hello %name%"));
     }
 

@@ -1,5 +1,9 @@
 using System.Net;
+using System.Net.Security;
 using System.Net.Sockets;
+using System.Security.Authentication;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using Alsano.CommonUtils.Misc;
 
@@ -8,41 +12,38 @@ namespace Alsano.CommonUtils.Tests;
 [Collection("Console")]
 public class SmtpTests
 {
-    private static readonly string[] FullDialogue =
-    {
-        "220 ready\r\n", "250-hello\r\n250 AUTH LOGIN\r\n", "250 ok\r\n", "250 ok\r\n", "220 go ahead\r\n",
-        "334 VXNlcm5hbWU6\r\n", "334 UGFzc3dvcmQ6\r\n", "235 2.7.0 accepted\r\n",
-    };
-
     [Fact]
-    public void IsValidCredentialsWalksTheWholeDialogue()
+    public void IsValidCredentialsSwitchesToTlsAndChecksTheCertificateBeforeTheLogin()
     {
-        var (valid, received, _) = CheckAgainstPeer(FullDialogue);
+        using var key = RSA.Create(2048);
+        using var certificate = new CertificateRequest("CN=smtp.example.com", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1)
+            .CreateSelfSigned(DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddDays(1));
 
-        Assert.True(valid);
-        Assert.StartsWith("HELO ", received[0]);
-        Assert.Equal(new[] { "AUTH LOGIN PLAIN", "ENHANCEDSTATUSCODES", "STARTTLS", "AUTH LOGIN",
-            Convert.ToBase64String(Encoding.UTF8.GetBytes("user")), Convert.ToBase64String(Encoding.UTF8.GetBytes("secret")) }, received.Skip(1));
+        var (_, received, _, error) = CheckAgainstPeer(new[] { "220 ready\r\n", "250-hello\r\n250 STARTTLS\r\n", "220 go ahead\r\n" }, certificate);
+
+        Assert.IsType<AuthenticationException>(error);
+        Assert.StartsWith("EHLO ", received[0]);
+        Assert.Equal("STARTTLS", received[1]);
     }
 
     [Fact]
     public void AWrongReplyCodeGivesFalseAndPrintsTheReply()
     {
-        var dialogue = FullDialogue.Take(7).Append("535 5.7.8 bad credentials\r\n").ToArray();
-
-        var (valid, _, printed) = CheckAgainstPeer(dialogue);
+        var (valid, received, printed, _) = CheckAgainstPeer(new[] { "220 ready\r\n", "250 hello\r\n", "454 4.7.0 TLS not available\r\n" });
 
         Assert.False(valid);
-        Assert.Contains("535 5.7.8 bad credentials", printed);
+        Assert.Equal("STARTTLS", received[1]);
+        Assert.Contains("454 4.7.0 TLS not available", printed);
     }
 
-    private static (bool valid, List<string> received, string printed) CheckAgainstPeer(string[] replies)
+    private static (bool valid, List<string> received, string printed, Exception error) CheckAgainstPeer(string[] replies, X509Certificate2 certificate = null)
     {
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();
         var peer = Task.Run(() =>
         {
             using var client = listener.AcceptTcpClient();
+            client.ReceiveTimeout = 10000;
             var stream = client.GetStream();
             var reader = new StreamReader(stream, Encoding.ASCII);
             var received = new List<string>();
@@ -52,6 +53,14 @@ public class SmtpTests
                 received.Add(reader.ReadLine());
                 stream.Write(Encoding.ASCII.GetBytes(reply));
             }
+            try
+            {
+                if (certificate != null)
+                    new SslStream(stream).AuthenticateAsServer(certificate);
+            }
+            catch (AuthenticationException)
+            {
+            }
             return received;
         });
         var email = new EmailUtils(new SMTPSettingsEntity
@@ -60,8 +69,19 @@ public class SmtpTests
             FromEmail = "from@example.com", SmtpUsername = "user", SmtpPassword = "secret",
         });
         bool valid = false;
-        var printed = ConsoleCollection.Run("", () => valid = email.IsValidCredentials());
+        Exception error = null;
+        var printed = ConsoleCollection.Run("", () =>
+        {
+            try
+            {
+                valid = email.IsValidCredentials();
+            }
+            catch (Exception e)
+            {
+                error = e;
+            }
+        });
         listener.Stop();
-        return (valid, peer.Result, printed);
+        return (valid, peer.Result, printed, error);
     }
 }

@@ -8,9 +8,9 @@ using Alsano.CommonUtils.Misc.SmtpConnector;
 namespace Alsano.CommonUtils.Misc;
 
 /// <summary>
-/// Holds one SmtpClient and one MailMessage that every send reuses. Recipients and attachments
-/// added by a send stay on the message, and only ClearMailMessageToQueue resets anything (the To
-/// list).
+/// Holds one SmtpClient and one MailMessage that every send reuses. Recipients added by a send
+/// stay on the message until ClearMailMessageToQueue; each send replaces the attachments of the
+/// one before.
 /// </summary>
 public class EmailUtils
 {
@@ -80,6 +80,8 @@ public class EmailUtils
             MailMessage.Subject = subject;
             MailMessage.Sender = new MailAddress(SmtpConfig.FromEmail);
 
+            foreach (var previous in MailMessage.Attachments) previous.Dispose();
+            MailMessage.Attachments.Clear();
             foreach (var attachment in attachments)
             {
                 MailMessage.Attachments.Add(attachment);
@@ -176,6 +178,8 @@ public class EmailUtils
                 },
                 ContentId = "logo"
             };
+            foreach (var previous in MailMessage.Attachments) previous.Dispose();
+            MailMessage.Attachments.Clear();
             MailMessage.Attachments.Add(attachment);
             
             Client.Send(MailMessage);
@@ -227,12 +231,13 @@ public class EmailUtils
     }
 
     /// <summary>
-    /// Walks the SMTP dialogue over a raw connection. Any reply code other than the expected one
-    /// prints the server's last message and returns false.
+    /// Walks the SMTP dialogue over a raw connection, switched to TLS after STARTTLS before the
+    /// login is sent. Any reply code other than the expected one prints the server's last message
+    /// and returns false.
     /// </summary>
     public bool IsValidCredentials()
     {
-        SmtpConnectorBase smtpConnector = new SmtpConnectorWithoutSsl(SmtpConfig.SmtpHost, SmtpConfig.SmtpPort);
+        var smtpConnector = new SmtpConnectorWithoutSsl(SmtpConfig.SmtpHost, SmtpConfig.SmtpPort);
         
         if (!smtpConnector.CheckResponse(220))
         {
@@ -240,21 +245,7 @@ public class EmailUtils
             return false;
         }
         
-        smtpConnector.SendData("HELO " + Dns.GetHostName() + "\r\n");
-        if (!smtpConnector.CheckResponse(250))
-        {
-            Console.WriteLine(smtpConnector.LastMessage());
-            return false;
-        }
-        
-        smtpConnector.SendData("AUTH LOGIN PLAIN\r\n");
-        if (!smtpConnector.CheckResponse(250))
-        {
-            Console.WriteLine(smtpConnector.LastMessage());
-            return false;
-        }
-        
-        smtpConnector.SendData("ENHANCEDSTATUSCODES\r\n");
+        smtpConnector.SendData("EHLO " + Dns.GetHostName() + "\r\n");
         if (!smtpConnector.CheckResponse(250))
         {
             Console.WriteLine(smtpConnector.LastMessage());
@@ -263,6 +254,15 @@ public class EmailUtils
         
         smtpConnector.SendData("STARTTLS\r\n");
         if (!smtpConnector.CheckResponse(220))
+        {
+            Console.WriteLine(smtpConnector.LastMessage());
+            return false;
+        }
+
+        // The server forgets the greeting once TLS is up, so it is sent again.
+        smtpConnector.StartTls();
+        smtpConnector.SendData("EHLO " + Dns.GetHostName() + "\r\n");
+        if (!smtpConnector.CheckResponse(250))
         {
             Console.WriteLine(smtpConnector.LastMessage());
             return false;

@@ -1,16 +1,17 @@
 using System.IO;
+using System.Net.Security;
 using System.Net.Sockets;
 using System.Text;
 
 namespace Alsano.CommonUtils.Misc.SmtpConnector
 {
     /// <summary>
-    /// Talks SMTP over a plain TCP connection, opened when the connector is made.
+    /// Talks SMTP over a plain TCP connection, opened when the connector is made, until StartTls.
     /// </summary>
     class SmtpConnectorWithoutSsl : SmtpConnectorBase
     {
-        private readonly StreamReader _reader;
-        private readonly Stream _stream;
+        private StreamReader _reader;
+        private Stream _stream;
         private string _lastMessage;
 
         public SmtpConnectorWithoutSsl(string smtpServerAddress, int port) : base(smtpServerAddress, port)
@@ -39,6 +40,18 @@ namespace Alsano.CommonUtils.Misc.SmtpConnector
 
             _lastMessage = reply.ToString();
             return line != null && line.Length >= 3 && int.TryParse(line.Substring(0, 3), out var code) && code == expectedCode;
+        }
+
+        /// <summary>
+        /// Call after the server's 220 reply to STARTTLS: the rest of the dialogue goes over TLS,
+        /// with the server's certificate checked against SmtpServerAddress.
+        /// </summary>
+        public void StartTls()
+        {
+            var sslStream = new SslStream(_stream);
+            sslStream.AuthenticateAsClient(SmtpServerAddress);
+            _stream = sslStream;
+            _reader = new StreamReader(_stream, Encoding.ASCII);
         }
 
         public override void SendData(string data)
