@@ -50,7 +50,7 @@ namespace Alsano.CommonUtils.Misc
                     IsSqlLive = true;
                     connectionError = null;
                 }
-                catch (SqlException e)
+                catch (Exception e)
                 {
                     IsSqlLive = false;
                     connectionError = e.Message;
