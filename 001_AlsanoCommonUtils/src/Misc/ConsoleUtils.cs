@@ -35,7 +35,7 @@ public static class ConsoleUtils
         // options.
         while (true)
         {
-            string inputString = Console.ReadLine() ?? throw new EndOfStreamException("Console input ended");
+            string inputString = ReadInputLine();
             if (inputString.Trim() == "") continue;
 
             if (inputString.Trim() == "?")
@@ -253,7 +253,7 @@ public static class ConsoleUtils
             while (true)
             {
                 int retVal;
-                if (int.TryParse(Console.ReadLine() ?? throw new EndOfStreamException("Console input ended"), out retVal) && retVal >= 0 && retcodes.Any(val => val == retVal))
+                if (int.TryParse(ReadInputLine(), out retVal) && retVal >= 0 && retcodes.Any(val => val == retVal))
                     return retVal;
 
                 Console.WriteLine("Input Error");
@@ -341,7 +341,7 @@ public static class ConsoleUtils
         do
         {
             Console.Write(question + "? (Y/N) ");
-            ansToYn = Console.ReadLine() ?? throw new EndOfStreamException("Console input ended");
+            ansToYn = ReadInputLine();
             // Accepts y/yes/n/no in any case and asks again on anything else.
             switch (ansToYn.ToLower())
             {
@@ -382,6 +382,9 @@ public static class ConsoleUtils
     #endregion
 
     #region private methods
+    // The end of input throws, so a prompt that needs an answer does not ask again forever.
+    private static string ReadInputLine() => Console.ReadLine() ?? throw new EndOfStreamException("Console input ended");
+
     private static long ReadLongInt()
     {
         var value = (long)0;
@@ -389,7 +392,7 @@ public static class ConsoleUtils
         while (!correctInput)
         {
             // Repeats until the line parses as a long.
-            correctInput = long.TryParse(Console.ReadLine() ?? throw new EndOfStreamException("Console input ended"), out value);
+            correctInput = long.TryParse(ReadInputLine(), out value);
             if (!correctInput) Console.WriteLine("input error - need a number");
         }
         
@@ -402,7 +405,7 @@ public static class ConsoleUtils
         var correctInput = false;
         while (!correctInput)
         {
-            correctInput = decimal.TryParse(Console.ReadLine() ?? throw new EndOfStreamException("Console input ended"), out value);
+            correctInput = decimal.TryParse(ReadInputLine(), out value);
             if (!correctInput) Console.WriteLine("input error - need a decimal number");
         }
         
