@@ -1,6 +1,3 @@
-using System.ComponentModel.DataAnnotations.Schema;
-using System.Runtime.Intrinsics.Arm;
-
 namespace Alsano.CommonUtils.BaseEntities;
 
 /// <summary>

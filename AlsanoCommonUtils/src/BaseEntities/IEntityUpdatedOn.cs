@@ -1,5 +1,3 @@
-using System.ComponentModel.DataAnnotations.Schema;
-
 namespace Alsano.CommonUtils.BaseEntities;
 
 /// <summary>

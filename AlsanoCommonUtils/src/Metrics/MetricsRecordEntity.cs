@@ -1,7 +1,5 @@
 using System;
 using System.Collections.Generic;
-using AspectInjector.Broker;
-using Newtonsoft.Json;
 using Alsano.CommonUtils.BaseEntities;
 
 namespace Alsano.CommonUtils.Metrics

@@ -5,7 +5,6 @@ using System.Linq;
 using System.Text;
 using NLog;
 using NLog.Config;
-using NLog.Layouts;
 using NLog.Targets;
 using NLog.Targets.Wrappers;
 

@@ -1,8 +1,4 @@
-using Newtonsoft.Json.Linq;
 using System.Net.Http;
-using System.Text.Json;
-using System.Xml.Serialization;
-using static System.Net.WebRequestMethods;
 
 namespace Alsano.CommonUtils.Services
 {
