@@ -85,8 +85,8 @@ public static class DateTimeUtils
     {
         date = date.Date;
 
-        // DayOfWeek.Sunday is 0, so Sunday counts as 6 days after Monday.
-        int daysSinceMonday = date.DayOfWeek == 0 ? 6 : date.DayOfWeek - DayOfWeek.Monday;
+        // Sunday counts as 6 days after Monday.
+        int daysSinceMonday = date.DayOfWeek == DayOfWeek.Sunday ? 6 : date.DayOfWeek - DayOfWeek.Monday;
 
         return date.AddDays(-daysSinceMonday);
     }
@@ -109,15 +109,13 @@ public static class DateTimeUtils
 
     public static DateTime FromUnixTime(long unixTime)
     {
-        DateTime epoch = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
-        return epoch.AddSeconds(unixTime);
+        return DateTime.UnixEpoch.AddSeconds(unixTime);
     }
 
     public static long ToUnixTime(DateTime date)
     {
-        DateTime epoch = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
         // The Kind of date is not checked, so a local time is measured as if it were UTC.
-        return Convert.ToInt64((date - epoch).TotalSeconds);
+        return Convert.ToInt64((date - DateTime.UnixEpoch).TotalSeconds);
     }
 
     /// <summary>
