@@ -137,8 +137,7 @@ public class RoleBasedAccessControl
                 // is still collected. Unknown ids are skipped silently.
                 if (_rolesMap.TryGetValue(roleId, out Role role))
                 {
-                    var ipr = ExtractAllRoles(role, new HashSet<string>(), ref hasLoop);
-                    ret.UnionWith(ipr);
+                    ret.UnionWith(ExtractAllRoles(role, new HashSet<string>(), ref hasLoop));
                 }
             }
         }
@@ -157,9 +156,9 @@ public class RoleBasedAccessControl
         List<Role> rolesToUpdate = _rolesMap.Values.Where(x => x.Roles?.Contains(roleId) == true).ToList();
         if (rolesToUpdate.Count > 0)
         {
-            foreach (Role role2 in rolesToUpdate)
+            foreach (Role parentRole in rolesToUpdate)
             {
-                role2.Roles.Remove(roleId);
+                parentRole.Roles.Remove(roleId);
             }
         }
 
@@ -283,9 +282,9 @@ public class RoleBasedAccessControl
             {
                 if (!visited.Contains(innerRole) && _rolesMap.TryGetValue(innerRole, out Role iRole))
                 {
-                    (HashSet<string> permissions, HashSet<string> permissionsToExclude) ipr = ExtractAllPermissions(iRole, new HashSet<string>(visited));
-                    permissions.UnionWith(ipr.permissions);
-                    permissionsToExclude.UnionWith(ipr.permissionsToExclude);
+                    (HashSet<string> permissions, HashSet<string> permissionsToExclude) innerPermissions = ExtractAllPermissions(iRole, new HashSet<string>(visited));
+                    permissions.UnionWith(innerPermissions.permissions);
+                    permissionsToExclude.UnionWith(innerPermissions.permissionsToExclude);
                 }
             }
         }

@@ -133,12 +133,12 @@ public static class ConsoleUtils
         if (!enumType.IsEnum)
             throw new Exception("Type Must Be Enum.");
         string[] names = Enum.GetNames(enumType);
-        int[] isec = new int[names.Length];
+        int[] codes = new int[names.Length];
         // The enum's underlying values become the codes, so duplicate values show duplicate codes
         // and the first match wins.
-        for (int i2 = 0; i2 < names.Length; i2++)
-            isec[i2] = (int) Enum.Parse(enumType, names[i2], true);
-        return ShowMenu(title, isec, names);
+        for (int i = 0; i < names.Length; i++)
+            codes[i] = (int) Enum.Parse(enumType, names[i], true);
+        return ShowMenu(title, codes, names);
     }
 
     #endregion
@@ -365,16 +365,16 @@ public static class ConsoleUtils
             menu.AppendLine(kvp.Key + ". " + kvp.Value);
         }
         Console.WriteLine(menu.ToString());
-        bool doLoop = false;
+        bool isKnownChoice = false;
         int chosenValue = -1;
         do
         {
             // A value outside the int range is truncated by the cast before it is looked up.
             chosenValue = (int)ReadLongInt();
-            doLoop = choices.ContainsKey(chosenValue);
+            isKnownChoice = choices.ContainsKey(chosenValue);
 
-            if (!doLoop) Console.WriteLine("Unknown Selection");
-        } while (!doLoop);
+            if (!isKnownChoice) Console.WriteLine("Unknown Selection");
+        } while (!isKnownChoice);
 
         return chosenValue;
     }
@@ -387,7 +387,7 @@ public static class ConsoleUtils
 
     private static long ReadLongInt()
     {
-        var value = (long)0;
+        long value = 0;
         var correctInput = false;
         while (!correctInput)
         {
@@ -401,7 +401,7 @@ public static class ConsoleUtils
 
     private static decimal ReadDecimal()
     {
-        var value = (decimal)0;
+        decimal value = 0;
         var correctInput = false;
         while (!correctInput)
         {

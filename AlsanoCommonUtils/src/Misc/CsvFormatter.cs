@@ -84,11 +84,11 @@ namespace Alsano.CommonUtils.Misc
         public static ColumnToPropertyMapping PrepareParseCsvByCsvHeader(string headerContent)
         {
             // A plain split, so quoted header names that contain commas are not supported.
-            string[] csvLinesContent = headerContent.Split(',');
+            string[] headerColumns = headerContent.Split(',');
             var mapping = new ColumnToPropertyMapping();
-            for (int i = 0; i < csvLinesContent.Length; i++)
+            for (int i = 0; i < headerColumns.Length; i++)
             {
-                mapping.AddColumn(i, csvLinesContent[i]);
+                mapping.AddColumn(i, headerColumns[i]);
             }
             return mapping;
         }
@@ -97,22 +97,22 @@ namespace Alsano.CommonUtils.Misc
         {
             // Missing trailing columns leave properties untouched; an extra column or an unknown
             // name throws.
-            string[] csvLinesContent = SplitcsvLine(csvLineContent);
-            for (int i = 0; i < csvLinesContent.Length; i++)
+            string[] csvLineValues = SplitcsvLine(csvLineContent);
+            for (int i = 0; i < csvLineValues.Length; i++)
             {
-                string currLineContent = csvLinesContent[i];
+                string currValue = csvLineValues[i];
                 PropertyInfo prop = objectToFill.GetType().GetProperty(propertyMapping.ColumnName(i));
 
-                if (prop.PropertyType == typeof(DateTime) || (prop.PropertyType == typeof(DateTime?) && currLineContent != ""))
+                if (prop.PropertyType == typeof(DateTime) || (prop.PropertyType == typeof(DateTime?) && currValue != ""))
                 {
-                    DateTime dt = new DateTime(long.Parse(currLineContent), DateTimeKind.Utc);
+                    DateTime dt = new DateTime(long.Parse(currValue), DateTimeKind.Utc);
                     prop.SetValue(objectToFill, dt);
                 }
                 else
                 {
                     var converter = TypeDescriptor.GetConverter(prop.PropertyType);
                     // Empty strings go to the type converter, which can fail for value types.
-                    var convertedVal = converter.ConvertFromString(currLineContent);
+                    var convertedVal = converter.ConvertFromString(currValue);
                     prop.SetValue(objectToFill, convertedVal);
                 }
             }
@@ -139,25 +139,24 @@ namespace Alsano.CommonUtils.Misc
             List<string> retVal = new List<string>();
 
             int currentOffset = -1;
-            // Next comma and next quote positions; NextOffsetOf uses the line length for "not
-            // found" so comparisons stay simple.
-            int subStringStart = NextOffsetOf(csvLineContent, ',', 0);
-            int subStringEnd = NextOffsetOf(csvLineContent, '"', 0);
+            // NextOffsetOf uses the line length for "not found" so comparisons stay simple.
+            int nextCommaOffset = NextOffsetOf(csvLineContent, ',', 0);
+            int nextQuoteOffset = NextOffsetOf(csvLineContent, '"', 0);
             while (currentOffset < csvLineContent.Length)
             {
-                if (subStringEnd == csvLineContent.Length || subStringStart < subStringEnd)    // string is not wrapped with '"'
+                if (nextQuoteOffset == csvLineContent.Length || nextCommaOffset < nextQuoteOffset)    // string is not wrapped with '"'
                 {
-                    var value = csvLineContent.Substring(currentOffset + 1, subStringStart - currentOffset - 1);
+                    var value = csvLineContent.Substring(currentOffset + 1, nextCommaOffset - currentOffset - 1);
                     retVal.Add(value);
-                    currentOffset = subStringStart;
+                    currentOffset = nextCommaOffset;
                     if (currentOffset < csvLineContent.Length)
                     {
-                        subStringStart = NextOffsetOf(csvLineContent, ',', subStringStart + 1);
+                        nextCommaOffset = NextOffsetOf(csvLineContent, ',', nextCommaOffset + 1);
                     }
                 }
                 else
                 {
-                    int offsetOfClosingQuote = subStringEnd;
+                    int offsetOfClosingQuote = nextQuoteOffset;
                     bool validClosingQuote;
                     do
                     {
@@ -178,15 +177,15 @@ namespace Alsano.CommonUtils.Misc
                         break;
                     }
 
-                    string value = csvLineContent.Substring(subStringEnd + 1, offsetOfClosingQuote - subStringEnd - 1);
+                    string value = csvLineContent.Substring(nextQuoteOffset + 1, offsetOfClosingQuote - nextQuoteOffset - 1);
                     value = value.Replace("\"\"", "\""); // replace double quote with single quote
                     retVal.Add(value);
                     // Skips the closing quote, so the offset lands on the comma that follows.
                     currentOffset = offsetOfClosingQuote + 1;
                     if (currentOffset < csvLineContent.Length)
                     {
-                        subStringEnd = NextOffsetOf(csvLineContent, '"', currentOffset + 1);
-                        subStringStart = NextOffsetOf(csvLineContent, ',', currentOffset + 1);
+                        nextQuoteOffset = NextOffsetOf(csvLineContent, '"', currentOffset + 1);
+                        nextCommaOffset = NextOffsetOf(csvLineContent, ',', currentOffset + 1);
                     }
                 }
             }

@@ -117,7 +117,7 @@ namespace Alsano.CommonUtils.Misc
         }
 
         #region Json writing configurations
-        // using with:   .Converters = new List<JsonConverter>() { new JSonUtils.SortDictionaryConverter<int, List<string>>() }  
+        // using with:   .Converters = new List<JsonConverter>() { new JsonUtils.SortDictionaryConverter<int, List<string>>() }  
         public class SortDictionaryConverter<TKey,TVal> : JsonConverter<Dictionary<TKey, TVal>>
         {
             public override void WriteJson(JsonWriter writer, Dictionary<TKey, TVal> value, JsonSerializer serializer)
@@ -140,7 +140,7 @@ namespace Alsano.CommonUtils.Misc
             }
 
         }
-        // using with:   .Converters = new List<JsonConverter>() { new JSonUtils.SortHashSetConverter<string >( )}
+        // using with:   .Converters = new List<JsonConverter>() { new JsonUtils.SortHashSetConverter<string >( )}
         public class SortHashSetConverter<T> : JsonConverter<HashSet<T>>
         {
             public override void WriteJson(JsonWriter writer, HashSet<T>? value, JsonSerializer serializer)

@@ -139,13 +139,12 @@ namespace Alsano.CommonUtils.Misc
                                    ? singleLineFormat
                                    : multiLineFormat;
 
-            // Despite its name, this holds the hourly format when rolling hourly is on.
-            var daily = _rollingHourly ? "yyyy_MM_dd_HH" : "yyyy_MM_dd";
+            var rollingFormat = _rollingHourly ? "yyyy_MM_dd_HH" : "yyyy_MM_dd";
 
             // Levels are minimums and these two rules are not final, so an Error event is written
             // to the error, warn and general files. Only the error file appends the exception.
-            CreateLogfileTarget(config, LogLevel.Error, "*", false, Path.Combine(basePath, $"${{date:format={daily}:universalTime=true}}_error_{fileEx}file.txt"), logFormat + "${newline}${exception:format=tostring}");
-            CreateLogfileTarget(config, LogLevel.Warn, "*", false, Path.Combine(basePath, $"${{date:format={daily}:universalTime=true}}_warn_{fileEx}file.txt"), logFormat);
+            CreateLogfileTarget(config, LogLevel.Error, "*", false, Path.Combine(basePath, $"${{date:format={rollingFormat}:universalTime=true}}_error_{fileEx}file.txt"), logFormat + "${newline}${exception:format=tostring}");
+            CreateLogfileTarget(config, LogLevel.Warn, "*", false, Path.Combine(basePath, $"${{date:format={rollingFormat}:universalTime=true}}_warn_{fileEx}file.txt"), logFormat);
 
 
             foreach (var targetConfig in TargetConfigs)
@@ -164,7 +163,7 @@ namespace Alsano.CommonUtils.Misc
             // The catch-all Debug file is added after every TargetConfig rule, so a rule with
             // Final set stops its events before they reach this file. The error and warn rules
             // come first and still receive them.
-            CreateLogfileTarget(config, LogLevel.Debug, "*" , false, Path.Combine(basePath, $"${{date:format={daily}:universalTime=true}}_{fileEx}file.txt"), logFormat);
+            CreateLogfileTarget(config, LogLevel.Debug, "*" , false, Path.Combine(basePath, $"${{date:format={rollingFormat}:universalTime=true}}_{fileEx}file.txt"), logFormat);
 
 
             // The configuration is rebuilt from scratch on each call, so every extra target must

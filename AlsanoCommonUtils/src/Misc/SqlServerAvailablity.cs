@@ -36,11 +36,11 @@ namespace Alsano.CommonUtils.Misc
         private void AutoCheckSqlLive_Elapsed(object sender, ElapsedEventArgs e)
         {
             AutoCheckSqlLive.Interval = timer;
-            CheckIsSqlLife();
+            CheckIsSqlLive();
             _action?.Invoke(IsSqlLive);
         }
 
-        private void CheckIsSqlLife()
+        private void CheckIsSqlLive()
         {
             using (SqlConnection sqlConnection = new SqlConnection(connectionString))
             {

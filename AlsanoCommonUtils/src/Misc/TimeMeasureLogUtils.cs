@@ -10,8 +10,8 @@ namespace Alsano.CommonUtils.Misc
         public static void LogTimeEllapsed(string activityName, Stopwatch stopwatch, ILogger logger, long actionStartTimeTicks, out long actionEndTimeTicks)
         {
             actionEndTimeTicks = stopwatch.ElapsedTicks;
-            var actionTimeTicks = Stopwatch.GetElapsedTime(actionStartTimeTicks, actionEndTimeTicks);
-            logger.Debug(" ==>  {0} time: {1}  <==", activityName, actionTimeTicks.ToString());
+            var actionTime = Stopwatch.GetElapsedTime(actionStartTimeTicks, actionEndTimeTicks);
+            logger.Debug(" ==>  {0} time: {1}  <==", activityName, actionTime.ToString());
         }
     }
 }
