@@ -131,13 +131,12 @@ namespace Alsano.CommonUtils.Metrics
 			var tags = new List<string>();
 			try
 			{
-				var st = new StackTrace();
-				var stack = st.GetFrames();
+				var stack = new StackTrace().GetFrames();
 				// Frames 1 to 4 are turned into tags, so callers from different places end up in
 				// separate records.
 				for (var i = 1; i < 5; i++)
 				{
-					if (stack != null && stack.Count() > i)
+					if (stack != null && stack.Length > i)
 					{
 						var stackMethodName = "null";
 						try

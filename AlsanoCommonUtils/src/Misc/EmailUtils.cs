@@ -277,14 +277,14 @@ public class EmailUtils
 
         // AUTH LOGIN sends the username and the password base64-encoded, each on its own line
         // after a 334 prompt. 235 means the login was accepted.
-        smtpConnector.SendData(Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(SmtpConfig!.SmtpUsername ?? "")) + "\r\n");
+        smtpConnector.SendData(Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(SmtpConfig.SmtpUsername ?? "")) + "\r\n");
         if (!smtpConnector.CheckResponse(334))
         {
             Console.WriteLine(smtpConnector.LastMessage());
             return false;
         }
         
-        smtpConnector.SendData(Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(SmtpConfig!.SmtpPassword ?? "")) + "\r\n");
+        smtpConnector.SendData(Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(SmtpConfig.SmtpPassword ?? "")) + "\r\n");
         if (!smtpConnector.CheckResponse(235))
         {
             Console.WriteLine(smtpConnector.LastMessage());

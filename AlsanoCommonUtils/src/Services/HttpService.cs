@@ -58,9 +58,6 @@ namespace Alsano.CommonUtils.Services
                             attempt)
                         .ConfigureAwait(false);
                 }
-                catch (HttpRequestException)
-                {
-                }
                 catch (Exception)
                 {
                 }
@@ -99,7 +96,6 @@ namespace Alsano.CommonUtils.Services
             // A new client per call so the per-call timeout never leaks into other requests; the
             // client is disposed with this call.
             using var httpClient = CreateHttpClient();
-            HttpResponseMessage response;
 
             if (timeout.HasValue)
                 httpClient.Timeout = timeout.Value;
@@ -158,7 +154,7 @@ namespace Alsano.CommonUtils.Services
                 : await ToCurlCommandPrettyAsync(requestMessage).ConfigureAwait(false);
 
             // send
-            response = await httpClient.SendAsync(requestMessage).ConfigureAwait(false);
+            var response = await httpClient.SendAsync(requestMessage).ConfigureAwait(false);
 
             // read & parse
             var stream = await response.Content.ReadAsStreamAsync().ConfigureAwait(false);
@@ -195,7 +191,7 @@ namespace Alsano.CommonUtils.Services
             // Newtonsoft fallback so XML bodies never reach the JSON parser.
             Type t = typeof(T);
             // primitives and string
-            if (t != null && (t.IsPrimitive || t == typeof(decimal) || t == typeof(string)))
+            if (t.IsPrimitive || t == typeof(decimal) || t == typeof(string))
                 return (T)Convert.ChangeType(responseBody, typeof(T));
 
             // some common object types

@@ -34,9 +34,9 @@ namespace Alsano.CommonUtils.Misc.Crypto
                 var len = keyByteSize * 2;
                 for (int i = 0; i < len; i += 2)
                 {
-                    Key[(i) / 2] = System.Convert.ToByte(secretKey.Substring(i, 2), 16);
+                    Key[i / 2] = Convert.ToByte(secretKey.Substring(i, 2), 16);
                     if (i < 32)
-                        IV[(i) / 2] = Convert.FromBase64String(iv)[(i) / 2];
+                        IV[i / 2] = Convert.FromBase64String(iv)[i / 2];
                 }
             }
             else
@@ -70,7 +70,7 @@ namespace Alsano.CommonUtils.Misc.Crypto
             if (plainText == null)
                 return plainText;
 
-            return System.Convert.ToBase64String(EncryptStringToBytes(plainText,keyByteSize,useHex));
+            return Convert.ToBase64String(EncryptStringToBytes(plainText,keyByteSize,useHex));
         }
 
         public static string DecryptString(string cipherText, int keyByteSize = 16, bool useHex = false)
@@ -99,9 +99,9 @@ namespace Alsano.CommonUtils.Misc.Crypto
 
                 for (int i = 0; i < len; i += 2)
                 {
-                    Key[(i) / 2] = System.Convert.ToByte(secretKey.Substring(i, 2), 16);
+                    Key[i / 2] = Convert.ToByte(secretKey.Substring(i, 2), 16);
                     if (i < 32)
-                        IV[(i) / 2] = Convert.FromBase64String(iv)[(i) / 2];
+                        IV[i / 2] = Convert.FromBase64String(iv)[i / 2];
                 }
             }
             else
